@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="hyper.Ping" CodeBehind="ping.ashx.cs" %>
